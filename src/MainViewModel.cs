@@ -17,6 +17,8 @@ using Dalsatra.Launcher.Core;
 
 namespace Dalsatra.Launcher
 {
+    public enum MainAction { None, Play, Install, Cancel, Retry, CloseGame }
+
     /// <summary>
     /// Stan widoku. Warstwa prezentacji, bez własnej logiki: widok bierze wszystko
     /// stąd, a silnik robi swoje i oddaje dane.

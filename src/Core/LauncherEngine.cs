@@ -5,6 +5,8 @@ using System.Threading.Tasks;
 
 namespace Dalsatra.Launcher.Core
 {
+    public enum EngineStatus { Ready, UpdateAvailable, NotInstalled, Offline, OfflineNotInstalled, NoChannel }
+
     public sealed class RefreshResult
     {
         public EngineStatus Status;
@@ -78,7 +80,7 @@ namespace Dalsatra.Launcher.Core
             {
                 // Offline still counts as playable in CanPlay, so an existing install can launch
                 // without the server.
-                r.Status = r.Installed != null ? EngineStatus.Offline : EngineStatus.Failed;
+                r.Status = r.Installed != null ? EngineStatus.Offline : EngineStatus.OfflineNotInstalled;
                 r.Error = Describe(e);
                 Progress.Phase = Phase.Idle;
                 return r;

@@ -4,6 +4,8 @@ using System.Collections.Generic;
 
 namespace Dalsatra.Launcher.Core;
 
+public enum Phase { Idle, Checking, Verifying, Downloading, Applying, Done }
+
 public sealed class InstallPlan
 {
     public BuildManifest? Manifest;
