@@ -87,7 +87,10 @@ namespace Dalsatra.Launcher.Tests
             Assert.False(File.Exists(Path.Combine(dir, "a.txt")));
             Assert.False(engine.Installer.IsInstalled);
 
+            // Fetched again, the changed file would no longer match the plan.
+            File.WriteAllText(Path.Combine(build, "a.txt"), "FIRST");
             await engine.InstallAsync(r.Plan, CancellationToken.None);
+            File.WriteAllText(Path.Combine(build, "a.txt"), "first");
             Assert.Equal(EngineStatus.Ready, (await Refresh(engine)).Status);
             Assert.Equal(big, File.ReadAllBytes(Path.Combine(dir, "big.bin")));
         }
