@@ -81,7 +81,7 @@ public sealed class GameInstaller
             ct.ThrowIfCancellationRequested();
             progress.CurrentFile = f.Path;
             var staged = Staged(f.Path);
-            if (Matches(staged, f))
+            if (Matches(staged, f.Size, f.Sha256))
             {
                 progress.AddBytes(f.Size);
             }
@@ -91,7 +91,7 @@ public sealed class GameInstaller
                 var part = staged + ".part";
                 await client.DownloadAsync($"channels/{plan.Channel}/{plan.Manifest!.Build}/files/{f.Path}",
                     part, progress.AddBytes, ct).ConfigureAwait(false);
-                if (!Matches(part, f))
+                if (!Matches(part, f.Size, f.Sha256))
                 {
                     File.Delete(part);
                     throw new InvalidDataException("Plik " + f.Path + " pobrał się uszkodzony. Spróbuj ponownie.");
@@ -236,10 +236,11 @@ public sealed class GameInstaller
         return null;
     }
 
-    private static bool Matches(string path, ManifestFile f)
-        => File.Exists(path) && new FileInfo(path).Length == f.Size && SameHash(Sha256(path), f.Sha256);
+    /// <summary>Whether a file is there with the given size and SHA-256.</summary>
+    internal static bool Matches(string path, long size, string sha256)
+        => File.Exists(path) && new FileInfo(path).Length == size && SameHash(Sha256(path), sha256);
 
-    private static bool SameHash(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+    internal static bool SameHash(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>SHA-256 pliku jako małe litery szesnastkowe.</summary>
     internal static string Sha256(string path)

@@ -37,7 +37,7 @@ public static class SelfUpdater
     public static async Task<LauncherInfo?> CheckAsync(UpdateClient client, string exe, CancellationToken ct)
     {
         var info = await client.GetLauncherAsync(ct).ConfigureAwait(false);
-        if (info == null || string.Equals(info.Sha256, GameInstaller.Sha256(exe), StringComparison.OrdinalIgnoreCase))
+        if (info == null || GameInstaller.SameHash(info.Sha256, GameInstaller.Sha256(exe)))
             return null;
         return info;
     }
@@ -46,8 +46,7 @@ public static class SelfUpdater
     {
         var fresh = exe + ".new";
         await client.DownloadAsync(info.Url, fresh, onBytes, ct).ConfigureAwait(false);
-        if (new FileInfo(fresh).Length != info.Size
-            || !string.Equals(GameInstaller.Sha256(fresh), info.Sha256, StringComparison.OrdinalIgnoreCase))
+        if (!GameInstaller.Matches(fresh, info.Size, info.Sha256))
         {
             File.Delete(fresh);
             throw new InvalidDataException("Pobrany launcher jest uszkodzony.");
