@@ -171,7 +171,7 @@ namespace Dalsatra.Launcher
             try
             {
                 // Engine creation can fail, for example on a bad game folder. Then only Retry is
-                // offered and the self-update and refresh steps are skipped.
+                // offered, and it runs this start again.
                 engine = new LauncherEngine(config, settings);
             }
             catch (Exception ex)
@@ -532,7 +532,7 @@ namespace Dalsatra.Launcher
                     busy?.Cancel();
                     break;
                 case MainAction.Retry:
-                    await RefreshAsync(false);
+                    await (engine == null ? StartAsync() : RefreshAsync(false));
                     break;
                 case MainAction.CloseGame:
                     StatusText = "Zamykanie gry…";
@@ -847,7 +847,10 @@ namespace Dalsatra.Launcher
             ChannelText = settings.Channel;
             if (changesInstall)
             {
-                engine!.Reconfigure();
+                // Without an engine (its creation failed at start) the start is run again with the
+                // new settings.
+                if (engine == null) { await StartAsync(); return true; }
+                engine.Reconfigure();
                 await RefreshAsync(false);
             }
             return true;
