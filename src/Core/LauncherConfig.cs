@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.IO;
 
@@ -51,7 +53,9 @@ public sealed class LauncherConfig
         if (!string.IsNullOrWhiteSpace(o.UpdateUrl)) cfg.UpdateUrl = o.UpdateUrl;
         if (!string.IsNullOrWhiteSpace(o.GameServer)) cfg.GameServer = o.GameServer;
         if (!string.IsNullOrWhiteSpace(o.Channel)) cfg.Channel = o.Channel;
-        cfg.SelfUpdate = o.SelfUpdate;
+        // A bool left out parses as the default, so it is taken only when the file names it.
+        if (Json.Parse<Dictionary<string, object>>(json).Keys.Any(k => k.Equals(nameof(SelfUpdate), StringComparison.OrdinalIgnoreCase)))
+            cfg.SelfUpdate = o.SelfUpdate;
     }
 }
 
