@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media.Imaging;
@@ -89,7 +90,7 @@ namespace Dalsatra.Launcher
             // Live mode reuses the real command line minus the executable path and adds
             // --no-self-update; demo mode passes no arguments.
             var vm = new MainViewModel(live
-                ? System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(System.Linq.Enumerable.Skip(Environment.GetCommandLineArgs(), 1), new[] { "--no-self-update" }))
+                ? Environment.GetCommandLineArgs().Skip(1).Concat(new[] { "--no-self-update" }).ToArray()
                 : Array.Empty<string>(), !live);
             var win = new MainWindow(vm, false);
             win.WindowStartupLocation = WindowStartupLocation.Manual;
