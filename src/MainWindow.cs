@@ -266,9 +266,9 @@ public partial class MainWindow : Window
             Vm.LoadEditFields();
             SettingsPanel.Visibility = Visibility.Visible;
             if (!animate) return;
-            var size = new CubicEase { EasingMode = EasingMode.EaseOut };
-            SettingsShift.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(40, 0, TimeSpan.FromMilliseconds(220)) { EasingFunction = size });
-            SettingsPanel.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(220)) { EasingFunction = size });
+            var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
+            SettingsShift.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(40, 0, TimeSpan.FromMilliseconds(220)) { EasingFunction = ease });
+            SettingsPanel.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(220)) { EasingFunction = ease });
         }
         else
         {
