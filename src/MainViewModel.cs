@@ -223,27 +223,17 @@ namespace Dalsatra.Launcher
                     // Krótki termin: bez niego zawieszony serwer blokowałby
                     // uruchomienie gry.
                     SetBusyUi("Sprawdzanie wersji launchera…", true);
-                    var check = new CancellationTokenSource(TimeSpan.FromSeconds(8));
                     // engine is created in StartAsync before this runs, so Client is available
                     // here. A null result means there is no newer launcher.
-                    try { info = await SelfUpdater.CheckAsync(engine!.Client, exe, check.Token); }
-                    finally { check?.Dispose(); }
+                    using (var check = new CancellationTokenSource(TimeSpan.FromSeconds(8)))
+                        info = await SelfUpdater.CheckAsync(engine!.Client, exe, check.Token);
                     if (info == null) return false;
 
                     StatusText = "Aktualizacja launchera" + (string.IsNullOrEmpty(info.Version) ? "" : " do wersji " + info.Version) + "…";
-                    long got = 0;
                     // Pięć minut na pobranie nowej wersji.
-                    var apply = new CancellationTokenSource(TimeSpan.FromMinutes(5));
-                    try
-                    {
-                        // The byte count is gathered but not shown; the bar stays indeterminate
-                        // during the download.
-                        await SelfUpdater.ApplyAsync(engine!.Client, info, exe, n =>
-                        {
-                            got += n;
-                        }, apply.Token);
-                    }
-                    finally { apply?.Dispose(); }
+                    // The byte counts are not shown; the bar stays indeterminate during the download.
+                    using (var apply = new CancellationTokenSource(TimeSpan.FromMinutes(5)))
+                        await SelfUpdater.ApplyAsync(engine!.Client, info, exe, _ => { }, apply.Token);
                     StatusText = "Uruchamianie nowej wersji launchera…";
                     // The new process is started before shutdown; returning true tells StartAsync
                     // not to continue.
