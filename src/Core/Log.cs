@@ -18,9 +18,10 @@ public static class Log
                 var fi = new FileInfo(Paths.LogPath);
                 // Jedno pokolenie rotacji: launcher.log + launcher.log.old (do 2 MB łącznie).
                 if (fi.Exists && fi.Length > 1024 * 1024)
+                {
                     File.Copy(Paths.LogPath, Paths.LogPath + ".old", overwrite: true);
-                if (fi.Exists && fi.Length > 1024 * 1024)
                     File.Delete(Paths.LogPath);
+                }
                 File.AppendAllText(Paths.LogPath,
                     $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}  {line}{Environment.NewLine}");
             }
