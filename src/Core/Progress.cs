@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Collections.Generic;
+using System.Threading;
 
 namespace Dalsatra.Launcher.Core;
 
@@ -25,7 +26,7 @@ public sealed class InstallPlan
 /// </summary>
 public sealed class InstallProgress
 {
-    private readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+    private readonly Stopwatch clock = Stopwatch.StartNew();
 
     private readonly object gate = new();
     private readonly Queue<(double t, long bytes)> samples = new();
@@ -45,15 +46,15 @@ public sealed class InstallProgress
     public void Reset(Phase phase, long bytesTotal, int filesTotal)
     {
         lock (gate) samples.Clear();
-        System.Threading.Interlocked.Exchange(ref BytesDone, 0);
-        System.Threading.Interlocked.Exchange(ref BytesTotal, bytesTotal);
-        System.Threading.Interlocked.Exchange(ref FilesDone, 0);
-        System.Threading.Interlocked.Exchange(ref FilesTotal, filesTotal);
+        Interlocked.Exchange(ref BytesDone, 0);
+        Interlocked.Exchange(ref BytesTotal, bytesTotal);
+        Interlocked.Exchange(ref FilesDone, 0);
+        Interlocked.Exchange(ref FilesTotal, filesTotal);
         Phase = phase;
     }
 
-    public void AddBytes(long n) => System.Threading.Interlocked.Add(ref BytesDone, n);
-    public void FileDone() => System.Threading.Interlocked.Increment(ref FilesDone);
+    public void AddBytes(long n) => Interlocked.Add(ref BytesDone, n);
+    public void FileDone() => Interlocked.Increment(ref FilesDone);
 
     /// <summary>
     /// Uses bytes when the total is known, otherwise file counts. For example, 3 of 12 files with
@@ -63,8 +64,8 @@ public sealed class InstallProgress
     {
         get
         {
-            long total = System.Threading.Interlocked.Read(ref BytesTotal);
-            return total > 0 ? Math.Min(1.0, (double)System.Threading.Interlocked.Read(ref BytesDone) / total)
+            long total = Interlocked.Read(ref BytesTotal);
+            return total > 0 ? Math.Min(1.0, (double)Interlocked.Read(ref BytesDone) / total)
                  : FilesTotal > 0 ? (double)FilesDone / FilesTotal : 0;
         }
     }
@@ -78,7 +79,7 @@ public sealed class InstallProgress
         lock (gate)
         {
             double now = clock.Elapsed.TotalSeconds;
-            long bytes = System.Threading.Interlocked.Read(ref BytesDone);
+            long bytes = Interlocked.Read(ref BytesDone);
             samples.Enqueue((now, bytes));
             while (samples.Count > 2 && now - samples.Peek().t > 3) samples.Dequeue();
             (double t, long b) first = samples.Peek();
