@@ -93,9 +93,9 @@ namespace Dalsatra.UpdateServer
         private string JsonFor(string path)
         {
             var parts = path.Split('/');
-            var json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+            var serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
             if (path == "status.json")
-                return json.Serialize(new
+                return serializer.Serialize(new
                 {
                     Ok = true,
                     Server = "UpdateServer",
@@ -110,7 +110,7 @@ namespace Dalsatra.UpdateServer
                 var exe = Directory.Exists(Path.Combine(root, "launcher"))
                     ? Directory.GetFiles(Path.Combine(root, "launcher"), "*.exe").OrderBy(f => f, StringComparer.Ordinal).FirstOrDefault()
                     : null;
-                return exe == null ? null : json.Serialize(new
+                return exe == null ? null : serializer.Serialize(new
                 {
                     Version = AssemblyName.GetAssemblyName(exe).Version.ToString(),
                     Sha256 = Sha256(exe),
@@ -126,7 +126,7 @@ namespace Dalsatra.UpdateServer
                 var newest = builds[builds.Length - 1];
                 var files = GameFiles(newest);
                 var build = Path.GetFileName(newest);
-                return json.Serialize(new
+                return serializer.Serialize(new
                 {
                     Channel = channel,
                     Build = build,
@@ -144,7 +144,7 @@ namespace Dalsatra.UpdateServer
             {
                 var dir = Path.Combine(root, "channels", parts[1], parts[2]);
                 if (!Directory.Exists(dir)) return null;
-                return json.Serialize(new
+                return serializer.Serialize(new
                 {
                     Build = parts[2],
                     Date = Date(dir),
